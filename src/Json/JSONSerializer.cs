@@ -6,6 +6,7 @@ using VALRELIO.Runtime.Metadata.Model;
 using VALRELIO.Runtime.Metadata.Model.Enums;
 using Newtonsoft.Json.Linq;
 using System.Collections;
+using static VALRELIO.Runtime.Serialization.Helper;
 
 namespace VALRELIO.Runtime.Serialization.Json
 {

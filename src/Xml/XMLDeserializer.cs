@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Xml;
+using VALRELIO.Runtime.DataObject;
 using VALRELIO.Runtime.DataObject.Enums;
 
 namespace VALRELIO.Runtime.Serialization.Xml
@@ -14,6 +15,11 @@ namespace VALRELIO.Runtime.Serialization.Xml
         private const string ISNULL = "isNull";
         private const string NAME = "name";
         private const string GTPENUMS = "VALRELIOEnums";
+        private const string KEY = "key";
+        private const string VALUE = "value";
+        private const string HASH_FIELD = Helper.HASH_FIELD;
+        private const string REF_CODE = Helper.REFERENCE_FIELD;
+        private const string TYPE_CODE = Helper.TYPE_FIELD;
         public XMLDeserializer()
         {
         }
@@ -197,6 +203,16 @@ namespace VALRELIO.Runtime.Serialization.Xml
             {
                 throw new SerializationException(SerializationErrorCode.VALUE_IS_NOT_A_OBJECT, obj, clazz);
             }
+        }
+
+        /// <summary>
+        /// Reads a DataDict entry from the key and value elements that XMLSerializer writes.
+        /// </summary>
+        protected override object ConvertObjectToDataDict(object node)
+        {
+            XmlElement key = ((XmlElement)node)[KEY];
+            XmlElement value = ((XmlElement)node)[VALUE];
+            return new DataDict(key == null ? null : key.InnerText, value == null ? null : value.InnerText);
         }
     }
 }

@@ -34,6 +34,8 @@ namespace VALRELIO.Runtime.Serialization.Xml
         private const string NAME = "name";
         private const string ALIAS = "alias";
         private const string OBJECT = "object";
+        private const string KEY = "key";
+        private const string VALUE = "value";
 
         private XmlDeclaration xmlDecl;
 
@@ -232,6 +234,55 @@ namespace VALRELIO.Runtime.Serialization.Xml
         {
             ((XmlElement)resultObj).SetAttribute("__reference", hashCode);
 
+        }
+
+        /// <summary>
+        /// A string list is written as one property element holding its FullString.
+        /// </summary>
+        protected override object StringListPropertyToObject(StringList propValue)
+        {
+            return NativeObjectToObject(propValue.FullString);
+        }
+
+        /// <summary>
+        /// A dictionary list becomes an array element with one entry element per item.
+        /// </summary>
+        protected override object DataDictPropertyToObject(DataDictList propValue)
+        {
+            XmlElement array = CreateElement(ARRAY);
+            foreach (DataDict item in propValue)
+            {
+                array.AppendChild((XmlNode)ConvertDataDictToObject(item.Key, item.Value));
+            }
+            return array;
+        }
+
+        /// <summary>
+        /// An enum list becomes an array element with one enum element per item.
+        /// </summary>
+        protected override object VALRELIOEnumListPropertyToObject(IGTPEnumList propValue)
+        {
+            XmlElement array = CreateElement(ARRAY);
+            foreach (VALRELIOEnum item in propValue)
+            {
+                array.AppendChild(SingleEnumToObject(item));
+            }
+            return array;
+        }
+
+        /// <summary>
+        /// Each DataDict entry becomes an object element holding a key and a value element.
+        /// </summary>
+        protected override object ConvertDataDictToObject(string key, string value)
+        {
+            XmlElement entry = CreateElement(OBJECT);
+            XmlElement keyNode = CreateElement(KEY);
+            keyNode.InnerText = key;
+            entry.AppendChild(keyNode);
+            XmlElement valueNode = CreateElement(VALUE);
+            valueNode.InnerText = value;
+            entry.AppendChild(valueNode);
+            return entry;
         }
     }
 }
