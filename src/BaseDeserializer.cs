@@ -166,7 +166,7 @@ namespace VALRELIO.Runtime.Serialization
                                     IGTPEnumList list = (IGTPEnumList)EnumFactory.GetList(dt.BasicRuntimeTypeName);
                                     foreach (object itemNode in arrayNode)
                                     {
-                                        object item = ConvertObjectToMetadataSingleObject(itemNode, dt);
+                                        object item = GetVALRELIOEnumValue(itemNode, dt.BasicRuntimeTypeName);
                                         // Items that convert to null are dropped, so the result
                                         // list can be shorter than the source array.
                                         if (item != null)
@@ -530,7 +530,7 @@ namespace VALRELIO.Runtime.Serialization
             {
                 value = GetVALRELIOEnumValue(node, type);
             }
-            else if (bdt == BasicDataType.ENTITY_TYPE || bdt == BasicDataType.ENTITY_INTERFACE_TYPE)
+            else if (bdt == BasicDataType.ENTITY_TYPE || bdt == BasicDataType.ENTITY_INTERFACE_TYPE || bdt == BasicDataType.ENTITY_VO_TYPE)
             {
                 value = ConvertObjectToEntity(node, type);
             }
