@@ -56,7 +56,7 @@ namespace VALRELIO.Runtime.Metadata.Model
 
         public string BasicRuntimeTypeName
         {
-            get { return basicRuntimeTypeName ?? BasicRuntimeType.FullName; }
+            get { return basicRuntimeTypeName ?? BasicRuntimeType?.FullName; }
         }
 
         /// <summary>
