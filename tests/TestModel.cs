@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Runtime.CompilerServices;
 using VALRELIO.Runtime.DataObject;
 using VALRELIO.Runtime.DataObject.Entity;
 using VALRELIO.Runtime.DataObject.Enums;
@@ -64,7 +65,8 @@ namespace VALRELIO.Runtime.Serialization.Tests
     {
         public static readonly DateTime Created = new DateTime(2026, 12, 13, 10, 30, 15);
 
-        static TestModel()
+        [ModuleInitializer]
+        internal static void Register()
         {
             MetadataHelper metadata = MetadataHelper.Instance;
             metadata.Register(new EnumInfo("Color",
