@@ -69,22 +69,12 @@ namespace VALRELIO.Runtime.Serialization.Tests
         [Fact]
         public void PocoKeepsAliasDefaultAndIgnoredProperties()
         {
-            Person person = new Person
-            {
-                Name = "nobody", Age = 30, Secret = "s", Shade = Shade.Dark, Scores = new[] { 1, 2 },
-                Nicknames = new List<string> { "Al" }, Friends = new List<Person> { new Person { Name = "Bob" } }
-            };
-            string json = JSONHelper.SerializeToJsonString(person);
+            string json = JSONHelper.SerializeToJsonString(TestModel.NewPerson());
             Assert.DoesNotContain("Secret", json);
-            Assert.DoesNotContain("full_name\":\"nobody", json);
+            Assert.DoesNotContain("nobody", json);
 
             Person read = JSONHelper.DeserializeToObject<Person>(new StringReader(json));
-            Assert.Equal("nobody", read.Name);
-            Assert.Equal(30, read.Age);
-            Assert.Equal(Shade.Dark, read.Shade);
-            Assert.Equal(new[] { 1, 2 }, read.Scores);
-            Assert.Equal(new[] { "Al" }, read.Nicknames);
-            Assert.Equal("Bob", read.Friends.Single().Name);
+            TestModel.AssertPerson(read);
 
             read = JSONHelper.DeserializeToObject<Person>("{\"full_name\": \"Ann\", \"Secret\": \"y\"}");
             Assert.Equal("Ann", read.Name);

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using VALRELIO.Runtime.DataObject;
 using VALRELIO.Runtime.DataObject.Entity;
@@ -141,6 +142,32 @@ namespace VALRELIO.Runtime.Serialization.Tests
             order["Colors"] = colors;
             order["Title"] = Text("订单", "Order");
             return order;
+        }
+
+        /// <summary>
+        /// Its Name is the alias default and Secret is ignored, so neither is written.
+        /// </summary>
+        public static Person NewPerson()
+        {
+            return new Person
+            {
+                Name = "nobody", Age = 30, Secret = "s", Shade = Shade.Dark, Scores = new[] { 1, 2 },
+                Nicknames = new List<string> { "Al" }, Friends = new List<Person> { new Person { Name = "Bob" } }
+            };
+        }
+
+        /// <summary>
+        /// Checks that a Person read back holds every value of NewPerson() but Secret.
+        /// </summary>
+        public static void AssertPerson(Person read)
+        {
+            Assert.Null(read.Secret);
+            Assert.Equal("nobody", read.Name);
+            Assert.Equal(30, read.Age);
+            Assert.Equal(Shade.Dark, read.Shade);
+            Assert.Equal(new[] { 1, 2 }, read.Scores);
+            Assert.Equal(new[] { "Al" }, read.Nicknames);
+            Assert.Equal("Bob", read.Friends.Single().Name);
         }
 
         /// <summary>
