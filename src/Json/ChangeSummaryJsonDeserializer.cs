@@ -64,11 +64,11 @@ namespace VALRELIO.Runtime.Serialization.Json
 
             string entityState = null;
             // A missing "__state" falls back to "normal". A state that is present but not a JValue
-            // is treated the same way.
+            // is treated the same way, and a JSON null leaves the entity untouched.
             JValue stateValue = ((JToken)node)[STATE_FIELD] as JValue;
             if (stateValue != null)
             {
-                entityState = stateValue.Value.ToString();
+                entityState = stateValue.Value?.ToString();
             }
             else
             {

@@ -66,10 +66,9 @@ namespace VALRELIO.Runtime.Serialization.Json
             catch (System.Exception err)
             {
                 logger.WriteTraceLog(LogLevel.Error, "实体序列化为json失败");
-                // o.GetType() throws NullReferenceException here if o is null, and that replaces
-                // the original error.
+                // A null o is named as null.
                 throw new SerializationException(err, SerializationErrorCode.JSON_SERIALIZE_FAILURE,
-                                                 o.GetType().FullName);
+                                                 o?.GetType().FullName);
             }
         }
 
@@ -100,7 +99,7 @@ namespace VALRELIO.Runtime.Serialization.Json
             {
                 logger.WriteTraceLog(LogLevel.Error, "实体序列化为json失败");
                 throw new SerializationException(err, SerializationErrorCode.JSON_SERIALIZE_FAILURE,
-                                                 o.GetType().FullName);
+                                                 o?.GetType().FullName);
             }
         }
 

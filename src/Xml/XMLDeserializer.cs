@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml;
 using VALRELIO.Runtime.DataObject;
 using VALRELIO.Runtime.DataObject.Enums;
@@ -26,13 +27,13 @@ namespace VALRELIO.Runtime.Serialization.Xml
 
         /// <summary>
         /// Returns the text of the first child element whose name matches the locale key, or an
-        /// empty string if none matches. The foreach cast throws if a child is not an element, such
-        /// as text or a comment.
+        /// empty string if none matches. Children that are not elements, such as comments, are
+        /// passed over.
         /// </summary>
         protected override string GetMultiItemValue(object node, string localeKey)
         {
             var childNodes = ((XmlElement)node).ChildNodes;
-            foreach (XmlElement subNode in childNodes)
+            foreach (XmlElement subNode in childNodes.OfType<XmlElement>())
             {
                 if (subNode.Name.Equals(localeKey))
                 {
@@ -114,9 +115,9 @@ namespace VALRELIO.Runtime.Serialization.Xml
         protected override object GetEntityProperty(object obj, string propName)
         {
             XmlNodeList properties = ((XmlNode)obj).ChildNodes;
-            // Matches children by their "name" attribute and returns the first match, or null if
-            // none matches. Every child must be an XmlElement, or the cast throws.
-            foreach (XmlElement item in properties)
+            // Matches child elements by their "name" attribute and returns the first match, or
+            // null if none matches.
+            foreach (XmlElement item in properties.OfType<XmlElement>())
             {
                 var name = item.GetAttribute(NAME);
                 if (propName.Equals(name))
