@@ -8,6 +8,7 @@ using VALRELIO.Runtime.Core;
 using VALRELIO.Runtime.Core.Loaders;
 using VALRELIO.Runtime.Metadata.Model.Entity;
 using System.Reflection;
+using System.ComponentModel;
 using VALRELIO.Runtime.DataObject;
 using VALRELIO.Runtime.Serialization.Label;
 using VALRELIO.Runtime.Common.Exceptions;
@@ -222,8 +223,8 @@ namespace VALRELIO.Runtime.Serialization
 
         /// <summary>
         /// Dispatches on the target type. Order matters: entity, enum, dictionary types, arrays and
-        /// collections are checked before IConvertible, and anything left over is treated as a
-        /// POCO.
+        /// collections are checked before plain values (IConvertible, Guid, TimeSpan and their
+        /// nullable forms), and anything left over is treated as a POCO.
         /// </summary>
         public object ConvertObjectToObject(Object node, Type clazz)
         {
@@ -257,9 +258,14 @@ namespace VALRELIO.Runtime.Serialization
             {
                 result = ConvertObjectToCollection(node, clazz);
             }
-            else if (typeof(IConvertible).IsAssignableFrom(clazz))
+            else if (typeof(IConvertible).IsAssignableFrom(clazz) || clazz == typeof(Guid) || clazz == typeof(TimeSpan))
             {
                 result = ConvertObjectToNativeObject(node, clazz);
+            }
+            else if (Nullable.GetUnderlyingType(clazz) != null)
+            {
+                // A nullable value is read as the value type it holds.
+                result = ConvertObjectToObject(node, Nullable.GetUnderlyingType(clazz));
             }
             else
             {
@@ -297,7 +303,25 @@ namespace VALRELIO.Runtime.Serialization
                     typeName = type;
             }
 
-            return GetVALRELIOEnumValue(node, typeName);
+            // An enum written again is a reference to the hash of its first output.
+            bool hasMarkers = CanCarryMarkers(node);
+            string refCode = hasMarkers ? GetRefCode(node) : null;
+            if (!String.IsNullOrEmpty(refCode) && _map.ContainsKey(refCode))
+                return (VALRELIOEnum)_map[refCode];
+
+            VALRELIOEnum result = GetVALRELIOEnumValue(node, typeName);
+            string hashCode = hasMarkers ? GetHasCode(node) : null;
+            if (!String.IsNullOrEmpty(hashCode) && !_map.ContainsKey(hashCode))
+                _map.Add(hashCode, result);
+            return result;
+        }
+
+        /// <summary>
+        /// Whether the node can hold "__hash" and "__reference" markers.
+        /// </summary>
+        protected virtual bool CanCarryMarkers(object node)
+        {
+            return true;
         }
 
         protected abstract string GetMultiItemValue(object value, string localeKey);
@@ -581,6 +605,11 @@ namespace VALRELIO.Runtime.Serialization
                     logger.WriteTraceLog(LogLevel.ERROR, "将对象[" + node + "]的值[" + value + "]反序列化成类型为[" + clazz + "]的对象失败。");
                     throw;
                 }
+            }
+            else if (clazz == typeof(Guid) || clazz == typeof(TimeSpan))
+            {
+                // Neither is IConvertible: both are written as text and parsed back from it.
+                value = TypeDescriptor.GetConverter(clazz).ConvertFromInvariantString(value.ToString());
             }
 
             return value;

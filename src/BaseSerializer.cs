@@ -21,14 +21,26 @@ namespace VALRELIO.Runtime.Serialization
     internal abstract class BaseSerializer
     {
         /// <summary>
-        /// Holds each object's GetHashCode string for the life of this serializer. A later object
-        /// with an equal hash code is written as a reference, even when it is a different instance.
+        /// Holds each written object under its code for the life of this serializer. Only the same
+        /// instance, written again, becomes a reference.
         /// </summary>
         private IDictionary<string, Object> _map;
 
         protected BaseSerializer()
         {
             _map = new Dictionary<string, Object>();
+        }
+
+        /// <summary>
+        /// The object's GetHashCode string, or, when another instance already holds that code, the
+        /// code with a count appended, so two distinct objects never share one.
+        /// </summary>
+        private string GetHashCodeOf(Object targetObj)
+        {
+            string hashCode = targetObj.GetHashCode().ToString();
+            for (int i = 1; _map.ContainsKey(hashCode) && !ReferenceEquals(_map[hashCode], targetObj); i++)
+                hashCode = targetObj.GetHashCode() + "-" + i;
+            return hashCode;
         }
 
 
@@ -60,7 +72,7 @@ namespace VALRELIO.Runtime.Serialization
             {
                 Type targetClass = targetObj.GetType();
 
-                if (typeof(IConvertible).IsAssignableFrom(targetClass))
+                if (typeof(IConvertible).IsAssignableFrom(targetClass) || targetObj is Guid || targetObj is TimeSpan)
                 {
                     //js原始类型转换
                     result = NativeObjectToObject(targetObj);
@@ -76,14 +88,14 @@ namespace VALRELIO.Runtime.Serialization
         }
 
         /// <summary>
-        /// The first time an enum is seen it gets hash and type fields. A repeat gets only a
+        /// The first time an enum is seen its output gets hash and type fields. A repeat gets only a
         /// reference marker.
         /// </summary>
         public object ConvertEnumToObject(IEnum iEnum)
         {
             IDictionary<string, Object> map = _map;
 
-            String hashCode = iEnum.GetHashCode().ToString();
+            String hashCode = GetHashCodeOf(iEnum);
             object result = ResultObject;
 
             //判断是否循环性引用
@@ -95,22 +107,20 @@ namespace VALRELIO.Runtime.Serialization
             else
                 map.Add(hashCode, iEnum);
 
+            result = VALRELIOEnumToObject(iEnum);
             AddHashField(result, hashCode);
 
             string type = iEnum.TypeName;
 
             AddTypeField(result, type);
 
-            // Returns the output of VALRELIOEnumToObject, not the result object that received the
-            // hash and type fields. Whether those fields reach the output depends on ResultObject
-            // and the override.
-            return VALRELIOEnumToObject(iEnum);
+            return result;
         }
         public object ConvertEntityToObject(IEntity iEntity)
         {
             IDictionary<string, Object> map = _map;
 
-            String hashCode = iEntity.GetHashCode().ToString();
+            String hashCode = GetHashCodeOf(iEntity);
             object result = ResultObject;
 
             //判断是否循环性引用
@@ -294,7 +304,7 @@ namespace VALRELIO.Runtime.Serialization
             //将此实体放入缓存，以解决循环调用的问题
             IDictionary<string, Object> map = _map;
 
-            String hashCode = targetObj.GetHashCode().ToString();
+            String hashCode = GetHashCodeOf(targetObj);
             if (map.ContainsKey(hashCode))
             {
                 AddRefObject(result, hashCode);

@@ -64,6 +64,10 @@ namespace VALRELIO.Runtime.Serialization.Tests
             // A collection is never null: the marker is skipped.
             Assert.False(order.IsNull("Tags"));
             Assert.Null(order["Tags"]);
+
+            node["Title"]["zh-CN"] = JValue.CreateNull();
+            MultilingualString title = (MultilingualString)JSONHelper.DeserializeToEntity(node, "Order")["Title"];
+            Assert.Equal(1, title.Count);
         }
 
         [Fact]

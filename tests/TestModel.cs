@@ -50,6 +50,29 @@ namespace VALRELIO.Runtime.Serialization.Tests
         public List<string> Nicknames { get; set; }
 
         public IList<Person> Friends { get; set; }
+
+        public int? Rank { get; set; }
+
+        public Guid Id { get; set; }
+
+        public TimeSpan Wait { get; set; }
+
+        public VALRELIOEnum Favourite { get; set; }
+
+        public VALRELIOEnum Usual { get; set; }
+    }
+
+    /// <summary>
+    /// Every instance has the same hash code.
+    /// </summary>
+    public class Tag
+    {
+        public string Name { get; set; }
+
+        public override int GetHashCode()
+        {
+            return 1;
+        }
     }
 
     /// <summary>
@@ -145,14 +168,18 @@ namespace VALRELIO.Runtime.Serialization.Tests
         }
 
         /// <summary>
-        /// Its Name is the alias default and Secret is ignored, so neither is written.
+        /// Its Name is the alias default and Secret is ignored, so neither is written. Favourite
+        /// and Usual hold one enum instance, so Usual is written as a reference.
         /// </summary>
         public static Person NewPerson()
         {
+            VALRELIOEnum red = EnumFactory.Parse("Color", "Red");
             return new Person
             {
                 Name = "nobody", Age = 30, Secret = "s", Shade = Shade.Dark, Scores = new[] { 1, 2 },
-                Nicknames = new List<string> { "Al" }, Friends = new List<Person> { new Person { Name = "Bob" } }
+                Nicknames = new List<string> { "Al" }, Friends = new List<Person> { new Person { Name = "Bob" } },
+                Rank = 2, Id = new Guid("3f2504e0-4f89-11d3-9a0c-0305e82c3301"), Wait = TimeSpan.FromMinutes(90),
+                Favourite = red, Usual = red
             };
         }
 
@@ -168,6 +195,11 @@ namespace VALRELIO.Runtime.Serialization.Tests
             Assert.Equal(new[] { 1, 2 }, read.Scores);
             Assert.Equal(new[] { "Al" }, read.Nicknames);
             Assert.Equal("Bob", read.Friends.Single().Name);
+            Assert.Equal(2, read.Rank);
+            Assert.Equal(new Guid("3f2504e0-4f89-11d3-9a0c-0305e82c3301"), read.Id);
+            Assert.Equal(TimeSpan.FromMinutes(90), read.Wait);
+            Assert.Equal("Red", read.Favourite.Name);
+            Assert.Same(read.Favourite, read.Usual);
         }
 
         /// <summary>

@@ -63,6 +63,10 @@ namespace VALRELIO.Runtime.Serialization.Tests
             XmlElement root = Load(XMLHelper.SerializeToXmlString(TestModel.NewOrder()));
             TestModel.AssertOrder(XMLHelper.DeserializeToEntity(root, "Order"));
 
+            root.SetAttribute("__changeSummary", "true");
+            TestModel.AssertOrder(XMLHelper.DeserializeToEntity(root, "Order"));
+            TestModel.AssertOrder((IEntity)XMLHelper.DeserializeToObject(root, typeof(Order)));
+
             Property(root, "Number").SetAttribute("isNull", "true");
             Assert.True(XMLHelper.DeserializeToEntity(root, "Order").IsNull("Number"));
         }
@@ -96,6 +100,10 @@ namespace VALRELIO.Runtime.Serialization.Tests
                 "<VALRELIOEnum><name>Red</name></VALRELIOEnum><VALRELIOEnum><name>Blue</name></VALRELIOEnum></VALRELIOEnums>");
             Assert.Equal(5, mix.Value);
             Assert.Equal(2, XMLHelper.DeserializeToObject<Color>("<property>Green</property>").Value);
+
+            List<Tag> tags = XMLHelper.DeserializeToObject<List<Tag>>(XMLHelper.SerializeToXmlString(
+                new List<Tag> { new Tag { Name = "a" }, new Tag { Name = "b" } }));
+            Assert.Equal(new[] { "a", "b" }, tags.ConvertAll(t => t.Name));
 
             DataDict dict = XMLHelper.DeserializeToObject<DataDict>(Load("<object><key>k</key><value>v</value></object>"));
             Assert.Equal("k=v", dict.Key + "=" + dict.Value);

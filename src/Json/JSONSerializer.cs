@@ -136,14 +136,17 @@ namespace VALRELIO.Runtime.Serialization.Json
             (resultObj as JObject).Add(propName, propertyObject as JToken);
         }
 
+        /// <summary>
+        /// A composite enum is written as a JSON array, which has no place for marker fields.
+        /// </summary>
         protected override void AddTypeField(object resultObj, string typeName)
         {
-            (resultObj as JObject).Add(new JProperty(TYPE_FIELD, typeName));
+            (resultObj as JObject)?.Add(new JProperty(TYPE_FIELD, typeName));
         }
 
         protected override void AddHashField(object resultObj, string hashCode)
         {
-            (resultObj as JObject).Add(new JProperty(HASH_FIELD, hashCode));
+            (resultObj as JObject)?.Add(new JProperty(HASH_FIELD, hashCode));
         }
 
         protected override void AddRefObject(object resultObj, string hashCode)

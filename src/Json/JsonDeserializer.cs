@@ -35,8 +35,8 @@ namespace VALRELIO.Runtime.Serialization.Json
         {
             JToken item = ((JToken)value)[localeKey];
             // Assumes each locale entry is a JValue. A nested object here throws
-            // NullReferenceException.
-            if (item != null) return (((JToken)item) as JValue).Value.ToString();
+            // NullReferenceException; a JSON null gives null.
+            if (item != null) return (((JToken)item) as JValue).Value?.ToString();
             return null;
         }
 
@@ -167,6 +167,14 @@ namespace VALRELIO.Runtime.Serialization.Json
             return null;
         }
 
+
+        /// <summary>
+        /// A bare enum name is a value and a composite enum an array: only objects carry markers.
+        /// </summary>
+        protected override bool CanCarryMarkers(object node)
+        {
+            return node is JObject;
+        }
 
         protected override bool CanConvertToMultiLanguage(object MultiValue)
         {

@@ -62,9 +62,8 @@ namespace VALRELIO.Runtime.Serialization.Xml
             catch (Exception ex)
             {
                 logger.WriteTraceLog(LogLevel.Error, " 实体序列化为json失败 ");
-                // The wrapper names the runtime type of the argument, so a null argument makes
-                // this line throw a NullReferenceException in place of the SerializationException.
-                throw new SerializationException(ex, "000003$JSON_SERIALIZE_FAILURE", new Object[] { o.GetType().FullName });
+                // The wrapper names the runtime type of the argument, or null for a null argument.
+                throw new SerializationException(ex, "000003$JSON_SERIALIZE_FAILURE", new Object[] { o?.GetType().FullName });
             }
         }
 
@@ -97,7 +96,7 @@ namespace VALRELIO.Runtime.Serialization.Xml
             catch (Exception ex)
             {
                 logger.WriteTraceLog(LogLevel.Error, " 实体序列化为json失败 ");
-                throw new SerializationException(ex, "000003$JSON_SERIALIZE_FAILURE", new Object[] { o.GetType().FullName });
+                throw new SerializationException(ex, "000003$JSON_SERIALIZE_FAILURE", new Object[] { o?.GetType().FullName });
             }
         }
         
@@ -137,11 +136,14 @@ namespace VALRELIO.Runtime.Serialization.Xml
             string changeSummary = node.GetAttribute(CHANGE_SUMMARY_FLAGS);
             XMLDeserializer deserializer = null;
             bool isChange = true;
-            // The deserializer is created only when the flag is absent, unparsable or false; for a
-            // true flag it stays null and the call below fails, landing in the general catch.
             if (!Boolean.TryParse(changeSummary, out isChange) || !isChange)
             {
                 //不维护 ChangeSummary
+                deserializer = new XMLDeserializer();
+            }
+            else
+            {
+                // XML has no change-summary reader, so a true flag is read as plain XML.
                 deserializer = new XMLDeserializer();
             }
             try
@@ -222,14 +224,18 @@ namespace VALRELIO.Runtime.Serialization.Xml
         /// <returns></returns>
         public static object DeserializeToObject(XmlElement node,Type clazz)
         {
-             // Same rule as the entity overload: only an absent, unparsable or false flag yields a
-             // deserializer.
+             // Same rule as the entity overload.
              string changeSummary = node.GetAttribute(CHANGE_SUMMARY_FLAGS);
             XMLDeserializer deserializer = null;
             bool isChange = true;
             if (!Boolean.TryParse(changeSummary, out isChange) || !isChange)
             {
                 //不维护 ChangeSummary
+                deserializer = new XMLDeserializer();
+            }
+            else
+            {
+                // XML has no change-summary reader, so a true flag is read as plain XML.
                 deserializer = new XMLDeserializer();
             }
             try
