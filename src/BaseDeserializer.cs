@@ -258,7 +258,7 @@ namespace VALRELIO.Runtime.Serialization
             {
                 result = ConvertObjectToCollection(node, clazz);
             }
-            else if (typeof(IConvertible).IsAssignableFrom(clazz) || clazz == typeof(Guid) || clazz == typeof(TimeSpan))
+            else if (typeof(IConvertible).IsAssignableFrom(clazz) || Helper.IsTextValue(clazz))
             {
                 result = ConvertObjectToNativeObject(node, clazz);
             }
@@ -606,9 +606,9 @@ namespace VALRELIO.Runtime.Serialization
                     throw;
                 }
             }
-            else if (clazz == typeof(Guid) || clazz == typeof(TimeSpan))
+            else if (Helper.IsTextValue(clazz))
             {
-                // Neither is IConvertible: both are written as text and parsed back from it.
+                // Written as text, so parsed back from it.
                 value = TypeDescriptor.GetConverter(clazz).ConvertFromInvariantString(value.ToString());
             }
 

@@ -72,7 +72,7 @@ namespace VALRELIO.Runtime.Serialization
             {
                 Type targetClass = targetObj.GetType();
 
-                if (typeof(IConvertible).IsAssignableFrom(targetClass) || targetObj is Guid || targetObj is TimeSpan)
+                if (typeof(IConvertible).IsAssignableFrom(targetClass) || Helper.IsTextValue(targetClass))
                 {
                     //js原始类型转换
                     result = NativeObjectToObject(targetObj);

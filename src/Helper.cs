@@ -76,6 +76,14 @@ namespace VALRELIO.Runtime.Serialization
         }
 
         /// <summary>
+        /// Guid and TimeSpan: plain values that are not IConvertible, written as their text.
+        /// </summary>
+        internal static bool IsTextValue(Type type)
+        {
+            return type == typeof(Guid) || type == typeof(TimeSpan);
+        }
+
+        /// <summary>
         /// 自定义日志格式的string to datetime转换
         /// </summary>
         /// <param name="time"></param>
