@@ -416,7 +416,7 @@ namespace VALRELIO.Runtime.Serialization
                     else
                     {
                         logger.WriteTraceLog(LogLevel.ERROR, "json对象反序列化实体对象失败[" + value + "]");
-                        throw new SerializationException("000001$JSON_DESERIALIZE_FAILURE", value, clazz);
+                        throw new SerializationException(SerializationErrorCode.JSON_DESERIALIZE_FAILURE, value, clazz);
                     }
                 }
             }
@@ -428,7 +428,7 @@ namespace VALRELIO.Runtime.Serialization
             {
                 if (map.ContainsKey(refCode))
                     return map[refCode];
-                throw new ArgumentException("__reference");
+                throw new ArgumentException(Helper.REFERENCE_FIELD);
             }
 
             string hashCode = GetHasCode(node);
@@ -517,7 +517,7 @@ namespace VALRELIO.Runtime.Serialization
             if (!isMulti)
             {
                 logger.WriteTraceLog(LogLevel.ERROR, "多语言字段给定的值无法转成多语言对象[" + property + "]");
-                throw new SerializationException("000006$MULTILANGUAGE_VALUE_IS_ERROR", property);
+                throw new SerializationException(SerializationErrorCode.MULTILANGUAGE_VALUE_IS_ERROR, property);
             }
 
             foreach (string type in supportedLocales)

@@ -123,9 +123,9 @@ namespace VALRELIO.Runtime.Serialization.Json
         {
             // Reference markers only exist on containers, so a primitive token is rejected
             // outright. The same rule applies to "__reference" and "__type".
-            if (obj is JValue) throw new ArgumentException("__hash");
+            if (obj is JValue) throw new ArgumentException(Helper.HASH_FIELD);
 
-            JToken jo = ((JToken)obj)["__hash"];
+            JToken jo = ((JToken)obj)[Helper.HASH_FIELD];
 
             if (jo != null)
             {
@@ -137,9 +137,9 @@ namespace VALRELIO.Runtime.Serialization.Json
 
         protected override string GetRefCode(object obj)
         {
-            if (obj is JValue) throw new ArgumentException("__reference");
+            if (obj is JValue) throw new ArgumentException(Helper.REFERENCE_FIELD);
 
-            JToken jvalue = ((JToken)obj)["__reference"];
+            JToken jvalue = ((JToken)obj)[Helper.REFERENCE_FIELD];
 
             if (jvalue != null)
             {
@@ -156,8 +156,8 @@ namespace VALRELIO.Runtime.Serialization.Json
         /// <returns></returns>
         protected override string GetTypeCode(object obj)
         {
-            if (obj is JValue) throw new ArgumentException("__type");
-            JToken jo = ((JToken)obj)["__type"];
+            if (obj is JValue) throw new ArgumentException(Helper.TYPE_FIELD);
+            JToken jo = ((JToken)obj)[Helper.TYPE_FIELD];
 
             if (jo != null)
             {
@@ -212,7 +212,7 @@ namespace VALRELIO.Runtime.Serialization.Json
             if (!(obj is JObject))
             {
                 logger.WriteTraceLog(LogLevel.ERROR, "json对象[" + obj.ToString() + "]反序列化为" + clazz + "类型实体对象失败");
-                throw new SerializationException("000007$VALUE_IS_NOT_A_OBJECT", obj, clazz);
+                throw new SerializationException(SerializationErrorCode.VALUE_IS_NOT_A_OBJECT, obj, clazz);
             }
         }
 

@@ -63,7 +63,7 @@ namespace VALRELIO.Runtime.Serialization.Xml
             {
                 logger.WriteTraceLog(LogLevel.Error, " 实体序列化为json失败 ");
                 // The wrapper names the runtime type of the argument, or null for a null argument.
-                throw new SerializationException(ex, "000003$JSON_SERIALIZE_FAILURE", new Object[] { o?.GetType().FullName });
+                throw new SerializationException(ex, SerializationErrorCode.JSON_SERIALIZE_FAILURE, new Object[] { o?.GetType().FullName });
             }
         }
 
@@ -96,7 +96,7 @@ namespace VALRELIO.Runtime.Serialization.Xml
             catch (Exception ex)
             {
                 logger.WriteTraceLog(LogLevel.Error, " 实体序列化为json失败 ");
-                throw new SerializationException(ex, "000003$JSON_SERIALIZE_FAILURE", new Object[] { o?.GetType().FullName });
+                throw new SerializationException(ex, SerializationErrorCode.JSON_SERIALIZE_FAILURE, new Object[] { o?.GetType().FullName });
             }
         }
         
@@ -161,7 +161,7 @@ namespace VALRELIO.Runtime.Serialization.Xml
             catch (Exception ex)
             {
                 logger.WriteTraceLog(LogLevel.Error, " 实体序列化为json失败 ");
-                throw new SerializationException(ex, "000003$JSON_SERIALIZE_FAILURE", new Object[] { entityName });
+                throw new SerializationException(ex, SerializationErrorCode.JSON_SERIALIZE_FAILURE, new Object[] { entityName });
             }
         }
 
@@ -252,7 +252,7 @@ namespace VALRELIO.Runtime.Serialization.Xml
                 // Failures are wrapped with the target type name, so clazz must not be null or
                 // this handler throws instead.
                 logger.WriteTraceLog(LogLevel.Error, "xml反序列化为实体失败"+clazz.FullName);
-                throw new SerializationException(ex, "000004$XML_DESERIALIZE_FAILURE", new Object[] { clazz.FullName });
+                throw new SerializationException(ex, SerializationErrorCode.XML_DESERIALIZE_FAILURE, new Object[] { clazz.FullName });
             }
         }
 
@@ -281,7 +281,7 @@ namespace VALRELIO.Runtime.Serialization.Xml
             catch (Exception ex)
             {
                 logger.WriteTraceLog(LogLevel.Error, "xml反序列化为实体失败"+clazz.FullName);
-                throw new SerializationException(ex, "000004$XML_DESERIALIZE_FAILURE", new Object[] { clazz.FullName });
+                throw new SerializationException(ex, SerializationErrorCode.XML_DESERIALIZE_FAILURE, new Object[] { clazz.FullName });
             }
         }
 
@@ -310,7 +310,7 @@ namespace VALRELIO.Runtime.Serialization.Xml
             catch (Exception ex)
             {
                 logger.WriteTraceLog(LogLevel.Error, "xml反序列化为实体失败"+clazz.FullName);
-                throw new SerializationException(ex, "000004$XML_DESERIALIZE_FAILURE", new Object[] { clazz.FullName });
+                throw new SerializationException(ex, SerializationErrorCode.XML_DESERIALIZE_FAILURE, new Object[] { clazz.FullName });
             }
         }
 

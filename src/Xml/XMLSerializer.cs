@@ -206,7 +206,7 @@ namespace VALRELIO.Runtime.Serialization.Xml
         /// <param name="typeName"></param>
         protected override void AddTypeField(object resultObj, string typeName)
         {
-            ((XmlElement)resultObj).SetAttribute("__type", typeName);
+            ((XmlElement)resultObj).SetAttribute(Helper.TYPE_FIELD, typeName);
         }
         /// <summary>
         /// 获取对象原生类型
@@ -224,7 +224,7 @@ namespace VALRELIO.Runtime.Serialization.Xml
         /// <param name="hashCode"></param>
         protected override void AddHashField(object resultObj, string hashCode)
         {
-            ((XmlElement)resultObj).SetAttribute("__hash", hashCode);
+            ((XmlElement)resultObj).SetAttribute(Helper.HASH_FIELD, hashCode);
         }
         /// <summary>
         /// The reference attribute carries the hash of an object already written, so later readers
@@ -232,7 +232,7 @@ namespace VALRELIO.Runtime.Serialization.Xml
         /// </summary>
         protected override void AddRefObject(object resultObj, string hashCode)
         {
-            ((XmlElement)resultObj).SetAttribute("__reference", hashCode);
+            ((XmlElement)resultObj).SetAttribute(Helper.REFERENCE_FIELD, hashCode);
 
         }
 
