@@ -72,8 +72,6 @@ namespace VALRELIO.Runtime.Serialization
         /// <returns></returns>
         public IEntity ConvertObjectToEntity(Object obj, String entityName)
         {
-            IDictionary<string, Object> map = this._map;
-
             ValidatorEntityIsJObject(obj, entityName);
 
             string refCode = GetRefCode(obj);
@@ -81,8 +79,8 @@ namespace VALRELIO.Runtime.Serialization
             // ConvertObjectToPocoObject throws in the same case instead.
             if (!String.IsNullOrEmpty(refCode))
             {
-                if (map.ContainsKey(refCode))
-                    return (IEntity)map[refCode];
+                if (_map.ContainsKey(refCode))
+                    return (IEntity)_map[refCode];
             }
 
             //创建实体，并放入缓存
@@ -95,10 +93,10 @@ namespace VALRELIO.Runtime.Serialization
             // end.
             if (!String.IsNullOrEmpty(hashCode))
             {
-                if (map.ContainsKey(hashCode))
-                    return (IEntity)map[hashCode];
+                if (_map.ContainsKey(hashCode))
+                    return (IEntity)_map[hashCode];
                 else
-                    map.Add(hashCode, en);
+                    _map.Add(hashCode, en);
             }
 
             //设置实体的各个属性
@@ -138,14 +136,13 @@ namespace VALRELIO.Runtime.Serialization
                     }
                     if (dt.IsCollection)
                     {
-                        IEnumerable arrayNode = null; ;
+                        IEnumerable arrayNode = null;
                         // A string list on a non-simple entity is read as one native string and
                         // parsed by StringList.ValueOf. arrayNode stays null, so the array branch
                         // below is skipped for it.
                         if (dt.BasicType == BasicDataType.STRING_LIST_TYPE && !(en is SimpleEntity))
                         {
-                            if (dt.BasicType == BasicDataType.STRING_LIST_TYPE)
-                                en[propName] = StringList.ValueOf(GetNativeValue(value) as string);
+                            en[propName] = StringList.ValueOf(GetNativeValue(value) as string);
                         }
                         else
                             arrayNode = GetArrayValue(value);
@@ -195,7 +192,6 @@ namespace VALRELIO.Runtime.Serialization
                         // throws inside ConvertObjectToMultiLanguage.
                         if (p.IsMultilingual)
                         {
-                            string type = dt.BasicRuntimeTypeName;
                             MultilingualString property = ConvertObjectToMultiLanguage(value);
                             en[propName] = property;
                         }
@@ -421,13 +417,12 @@ namespace VALRELIO.Runtime.Serialization
                 }
             }
 
-            IDictionary<string, Object> map = _map;
             String refCode = GetRefCode(node);
             // Unlike entities, a POCO reference that is not yet known is an error.
             if (!String.IsNullOrEmpty(refCode))
             {
-                if (map.ContainsKey(refCode))
-                    return map[refCode];
+                if (_map.ContainsKey(refCode))
+                    return _map[refCode];
                 throw new ArgumentException(Helper.REFERENCE_FIELD);
             }
 
@@ -439,10 +434,10 @@ namespace VALRELIO.Runtime.Serialization
 
             if (!String.IsNullOrEmpty(hashCode))
             {
-                if (map.ContainsKey(hashCode)) 
-                    return map[hashCode];
+                if (_map.ContainsKey(hashCode)) 
+                    return _map[hashCode];
 
-                map.Add(hashCode, result);
+                _map.Add(hashCode, result);
             }
 
             PropertyInfo[] props = clazz.GetProperties(BindingFlags.Instance | BindingFlags.Public);

@@ -93,19 +93,17 @@ namespace VALRELIO.Runtime.Serialization
         /// </summary>
         public object ConvertEnumToObject(IEnum iEnum)
         {
-            IDictionary<string, Object> map = _map;
-
             String hashCode = GetHashCodeOf(iEnum);
             object result = ResultObject;
 
             //判断是否循环性引用
-            if (map.ContainsKey(hashCode))
+            if (_map.ContainsKey(hashCode))
             {
                 AddRefObject(result, hashCode);
                 return result;
             }
             else
-                map.Add(hashCode, iEnum);
+                _map.Add(hashCode, iEnum);
 
             result = VALRELIOEnumToObject(iEnum);
             AddHashField(result, hashCode);
@@ -118,19 +116,17 @@ namespace VALRELIO.Runtime.Serialization
         }
         public object ConvertEntityToObject(IEntity iEntity)
         {
-            IDictionary<string, Object> map = _map;
-
             String hashCode = GetHashCodeOf(iEntity);
             object result = ResultObject;
 
             //判断是否循环性引用
-            if (map.ContainsKey(hashCode))
+            if (_map.ContainsKey(hashCode))
             {
                 AddRefObject(result, hashCode);
                 return result;
             }
             else
-                map.Add(hashCode, iEntity);
+                _map.Add(hashCode, iEntity);
 
             AddHashField(result, hashCode);
 
@@ -240,8 +236,7 @@ namespace VALRELIO.Runtime.Serialization
             switch (bdt)
             {
                 case BasicDataType.VALRELIO_ENUM_TYPE:
-                    IEnum tempE = propValue as IEnum;
-                    resultValue = VALRELIOEnumToObject(tempE);
+                    resultValue = VALRELIOEnumToObject(propValue as IEnum);
                     break;
                 case BasicDataType.ENTITY_INTERFACE_TYPE:
                 case BasicDataType.ENTITY_VO_TYPE:
@@ -302,16 +297,14 @@ namespace VALRELIO.Runtime.Serialization
             }
 
             //将此实体放入缓存，以解决循环调用的问题
-            IDictionary<string, Object> map = _map;
-
             String hashCode = GetHashCodeOf(targetObj);
-            if (map.ContainsKey(hashCode))
+            if (_map.ContainsKey(hashCode))
             {
                 AddRefObject(result, hashCode);
                 return result;
             }
             else
-                map.Add(hashCode, targetObj);
+                _map.Add(hashCode, targetObj);
 
             AddHashField(result, hashCode);
 

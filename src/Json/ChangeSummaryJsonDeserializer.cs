@@ -31,7 +31,7 @@ namespace VALRELIO.Runtime.Serialization.Json
             if (!typeof(IEntity).IsAssignableFrom(clazz))
             {
                 logger.WriteTraceLog(LogLevel.Error, "json对象反序列化为" + typeof(IEntity).GetType().Name + "类型实体对象失败");
-                throw new SerializationException(SerializationErrorCode.JSON_DESERIALIZE_FAILURE, typeof(IEntity).GetType().Name); ;
+                throw new SerializationException(SerializationErrorCode.JSON_DESERIALIZE_FAILURE, typeof(IEntity).GetType().Name);
             }
             return ConvertObjectToEntity(node, clazz);
         }

@@ -273,7 +273,7 @@ namespace VALRELIO.Runtime.Serialization.Json
                 }
                 try
                 {
-                    return deserializer.ConvertObjectToObject(node, clazz); ;
+                    return deserializer.ConvertObjectToObject(node, clazz);
                 }
                 catch (SerializationException err)
                 {

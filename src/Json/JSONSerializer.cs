@@ -164,26 +164,20 @@ namespace VALRELIO.Runtime.Serialization.Json
         protected override object DataDictPropertyToObject(DataDictList propValue)
         {
             JArray list = new JArray();
-            object obj;
             foreach (DataDict item in propValue)
             {
-                obj = null;
                 //传递的属性为字典列表的数据字典属性--包含属性键值对
-                obj = ConvertDataDictToObject(item.Key, item.Value);
-                list.Add(obj);
+                list.Add(ConvertDataDictToObject(item.Key, item.Value));
             }
             return list;
         }
 
         protected override object VALRELIOEnumListPropertyToObject(IGTPEnumList propValue)
         {
-            JContainer propertyObject = null;
-            IGTPEnumList listEnums = propValue;
             JArray array = new JArray();
-            foreach (VALRELIOEnum item in listEnums)
+            foreach (VALRELIOEnum item in propValue)
                 array.Add(SingleEnumToObject(item));
-            propertyObject = array;
-            return propertyObject;
+            return array;
         }
    
         /// <summary>

@@ -36,7 +36,7 @@ namespace VALRELIO.Runtime.Serialization.Json
             JToken item = ((JToken)value)[localeKey];
             // Assumes each locale entry is a JValue. A nested object here throws
             // NullReferenceException; a JSON null gives null.
-            if (item != null) return (((JToken)item) as JValue).Value?.ToString();
+            if (item != null) return (item as JValue).Value?.ToString();
             return null;
         }
 

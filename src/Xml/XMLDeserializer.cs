@@ -107,9 +107,8 @@ namespace VALRELIO.Runtime.Serialization.Xml
         /// </summary>
         protected override bool GetPropertyValueIsSetNull(object propertyValue)
         {
-            bool b = true;
-            b = bool.TryParse(((XmlElement)propertyValue).GetAttribute(ISNULL), out b) ? b : false;
-            return b;
+            bool b;
+            return bool.TryParse(((XmlElement)propertyValue).GetAttribute(ISNULL), out b) && b;
         }
 
         protected override object GetEntityProperty(object obj, string propName)

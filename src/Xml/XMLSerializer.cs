@@ -37,8 +37,6 @@ namespace VALRELIO.Runtime.Serialization.Xml
         private const string KEY = "key";
         private const string VALUE = "value";
 
-        private XmlDeclaration xmlDecl;
-
         private XmlElement CreateElement(string name)
         {
             return xmlDoc.CreateElement(name);
@@ -54,8 +52,8 @@ namespace VALRELIO.Runtime.Serialization.Xml
 
         public XMLSerializer (Encoding encoding)
         {
-            // The declaration is created from the encoding but its result is not stored in the
-            // field nor added to the document.
+            // The declaration is created from the encoding but not added to the document. The
+            // XmlWriter writes its own from its settings.
             xmlDoc.CreateXmlDeclaration("1.0", encoding.BodyName, null);
         }
         /// <summary>
