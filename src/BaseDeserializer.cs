@@ -18,7 +18,7 @@ using VALRELIO.Runtime.Common.Logging;
 namespace VALRELIO.Runtime.Serialization
 {
     /// <summary>
-    /// 发序列化基类
+    /// 反序列化基类
     /// </summary>
     internal abstract class BaseDeserializer
     {
@@ -234,7 +234,7 @@ namespace VALRELIO.Runtime.Serialization
             }
             else if (typeof(IEnum).IsAssignableFrom(clazz))
             {
-                result = ConverObjectToEnum(node, clazz);
+                result = ConvertObjectToEnum(node, clazz);
             }
             else if (typeof(DataDict).IsAssignableFrom(clazz))
             {
@@ -279,7 +279,7 @@ namespace VALRELIO.Runtime.Serialization
 
 
 
-        protected VALRELIOEnum ConverObjectToEnum(Object node, Type clazz)
+        protected VALRELIOEnum ConvertObjectToEnum(Object node, Type clazz)
         {
             if (node == null) return null;
 
@@ -370,7 +370,7 @@ namespace VALRELIO.Runtime.Serialization
         /// <summary>
         /// 验证相关的实体对象是否是JObject/ExpandoObject
         /// </summary>
-        protected abstract void ValidatorEntityIsJObject(object obj, string clazz);
+        protected abstract void ValidatorEntityIsJObject(object obj, string entityName);
 
 
         /// <summary>

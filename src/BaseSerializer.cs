@@ -136,9 +136,9 @@ namespace VALRELIO.Runtime.Serialization
 
             //添加实体的属性
             IEntityInfo ei = MetadataHelper.Instance.GetEntityInfo(iEntity);
-            IPropertyInfo[] propeties = ei.GetAllProperties();
+            IPropertyInfo[] properties = ei.GetAllProperties();
             Object obj = null;
-            foreach (IPropertyInfo p in propeties)
+            foreach (IPropertyInfo p in properties)
             {
                 obj = null;
 

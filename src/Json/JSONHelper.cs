@@ -395,8 +395,8 @@ namespace VALRELIO.Runtime.Serialization.Json
                 }
                 else
                 {
-                    var parameteres = add.GetParameters();
-                    itemType = parameteres[0].ParameterType;
+                    var parameters = add.GetParameters();
+                    itemType = parameters[0].ParameterType;
                     list = (IList)Activator.CreateInstance(clazz);
                 }
             }

@@ -207,12 +207,12 @@ namespace VALRELIO.Runtime.Serialization.Json
             });
         }
 
-        protected override void ValidatorEntityIsJObject(object obj, string clazz)
+        protected override void ValidatorEntityIsJObject(object obj, string entityName)
         {
             if (!(obj is JObject))
             {
-                logger.WriteTraceLog(LogLevel.ERROR, "json对象[" + obj.ToString() + "]反序列化为" + clazz + "类型实体对象失败");
-                throw new SerializationException(SerializationErrorCode.VALUE_IS_NOT_A_OBJECT, obj, clazz);
+                logger.WriteTraceLog(LogLevel.ERROR, "json对象[" + obj.ToString() + "]反序列化为" + entityName + "类型实体对象失败");
+                throw new SerializationException(SerializationErrorCode.VALUE_IS_NOT_A_OBJECT, obj, entityName);
             }
         }
 

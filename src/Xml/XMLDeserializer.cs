@@ -74,16 +74,16 @@ namespace VALRELIO.Runtime.Serialization.Xml
             // The enum name comes from a <name> child when one is present, and from the element's
             // own text otherwise.
             var nameNode = node[NAME];
-            string valueEunm = null;
+            string enumName = null;
             if (nameNode != null)
             {
-                valueEunm = nameNode.InnerText;
+                enumName = nameNode.InnerText;
             }
             else
             {
-                valueEunm = node.InnerText;
+                enumName = node.InnerText;
             }
-            return EnumFactory.Parse(typeName, valueEunm);
+            return EnumFactory.Parse(typeName, enumName);
         }
 
         protected override object GetPropertyValue(object propNode)
@@ -194,14 +194,14 @@ namespace VALRELIO.Runtime.Serialization.Xml
             return list;
         }
 
-        protected override void ValidatorEntityIsJObject(object obj, string clazz)
+        protected override void ValidatorEntityIsJObject(object obj, string entityName)
         {
             XmlNodeList nodes = ((XmlNode)obj).ChildNodes;
             // Only the first child is checked. A leading text node means the value is not an
             // object, so it is rejected.
             if (nodes.Count > 0 && !(nodes[0] is XmlElement))
             {
-                throw new SerializationException(SerializationErrorCode.VALUE_IS_NOT_A_OBJECT, obj, clazz);
+                throw new SerializationException(SerializationErrorCode.VALUE_IS_NOT_A_OBJECT, obj, entityName);
             }
         }
 

@@ -149,10 +149,10 @@ namespace VALRELIO.Runtime.Serialization.Xml
             // XML element name.
             foreach (string culturekey in culturekeys)
             {
-                string num = item.Alias.GetValue(sysInfo.GetCulture(culturekey));
-                XmlElement numNode = CreateElement(culturekey);
-                numNode.InnerText = num;
-                aliasNode.AppendChild(numNode);
+                string aliasText = item.Alias.GetValue(sysInfo.GetCulture(culturekey));
+                XmlElement cultureNode = CreateElement(culturekey);
+                cultureNode.InnerText = aliasText;
+                aliasNode.AppendChild(cultureNode);
             }
             return itemNode;
         }
@@ -168,16 +168,16 @@ namespace VALRELIO.Runtime.Serialization.Xml
             // allow for a missing node.
             if (i18n.Count > 0)
             {
-                XmlElement nameNode = CreateElement(MULTILANGUAGE);
+                XmlElement multiLanguageNode = CreateElement(MULTILANGUAGE);
                 foreach (System.Collections.DictionaryEntry de in i18n)
                 {
                     // Each language key becomes an element name and its value becomes the text, so
                     // keys must be valid XML names and values non-null.
                     XmlElement item = CreateElement(de.Key.ToString());
                     item.InnerText = de.Value.ToString();
-                    nameNode.AppendChild(item);
+                    multiLanguageNode.AppendChild(item);
                 }
-                return nameNode;
+                return multiLanguageNode;
             }
             else
             {
