@@ -18,9 +18,6 @@ namespace VALRELIO.Runtime.Serialization.Xml
         private const string GTPENUMS = "VALRELIOEnums";
         private const string KEY = "key";
         private const string VALUE = "value";
-        private const string HASH_FIELD = Helper.HASH_FIELD;
-        private const string REF_CODE = Helper.REFERENCE_FIELD;
-        private const string TYPE_CODE = Helper.TYPE_FIELD;
         public XMLDeserializer()
         {
         }
@@ -129,17 +126,17 @@ namespace VALRELIO.Runtime.Serialization.Xml
 
         protected override string GetHasCode(object node)
         {
-            return ((XmlElement)node).GetAttribute(HASH_FIELD);
+            return ((XmlElement)node).GetAttribute(Helper.HASH_FIELD);
         }
 
         protected override string GetRefCode(object node)
         {
-            return ((XmlElement)node).GetAttribute(REF_CODE);
+            return ((XmlElement)node).GetAttribute(Helper.REFERENCE_FIELD);
         }
 
         protected override string GetTypeCode(object node)
         {
-            return ((XmlElement)node).GetAttribute(TYPE_CODE);
+            return ((XmlElement)node).GetAttribute(Helper.TYPE_FIELD);
         }
 
         protected override bool CanConvertToMultiLanguage(object multiValue)
